@@ -1,11 +1,6 @@
 using System;
-using System.Diagnostics;
-using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Reflection;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
 
@@ -36,6 +31,51 @@ public class WithoutServerTests : InstallFolderTests
             Assert.Equal("Main Counter PC (" + Environment.MachineName + ")", w.Text("txtDevName"));
             Assert.Equal("DEV_0LD", w.Field<string>("existingDeviceId"));
             Assert.Equal("tok-old", w.Field<string>("existingApiToken"));
+        }
+    }
+
+    [Fact]
+    public void VerifyWithNoServerSaysItCannotConnect()
+    {
+        using (Wizard w = new Wizard())
+        {
+            w.Type("txtShopId", "SHOP_62CA0D");
+            w.Type("txtPassword", "demo");
+            w.Click("btnAction");
+            Assert.Contains("Unable to connect to the server", w.MessageBoxText());
+            Assert.True(w.Ui(() => w.Field<TextBox>("txtShopId").Enabled));
+        }
+    }
+}
+
+public class WithServerTests : InstallFolderTests, IClassFixture<ServerStandIn>
+{
+    [Fact]
+    public void VerifyWarnsOfEmptyShopIdThenOfEmptyPassword()
+    {
+        using (Wizard w = new Wizard())
+        {
+            w.Click("btnAction");
+            Assert.Equal("Shop ID Required: Please enter your Shop ID / Shop Code.", w.MessageBoxText());
+            w.Type("txtShopId", "SHOP_62CA0D");
+            w.Click("btnAction");
+            Assert.Equal("Password Required: Please enter your Shopkeeper Password.", w.MessageBoxText());
+            Assert.Equal(1, w.Field<int>("currentStep"));
+        }
+    }
+
+    [Fact]
+    public void WrongPasswordShowsServerErrorAndStaysAtStep1()
+    {
+        using (Wizard w = new Wizard())
+        {
+            w.Type("txtShopId", "shop_62ca0d");
+            w.Type("txtPassword", "wrong");
+            w.Click("btnAction");
+            Assert.Contains("Wrong password for shop SHOP_62CA0D.", w.MessageBoxText());
+            Assert.Equal(1, w.Field<int>("currentStep"));
+            Assert.True(w.Ui(() => new[] { "txtShopId", "txtPassword", "txtDevName", "btnAction", "btnCancel" }.All(c => w.Field<Control>(c).Enabled)));
+            Assert.False(Directory.Exists(Wizard.Dir));
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -97,3 +98,23 @@ class Wizard : IDisposable
     }
 }
 
+// The print-agent server stand-in from stubs/Server, on http://127.0.0.1:8000.
+public class ServerStandIn : IDisposable
+{
+    readonly Process server = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Server.exe")) { UseShellExecute = false });
+
+    public ServerStandIn()
+    {
+        Wizard.Until(() =>
+        {
+            try { new TcpClient("127.0.0.1", 8000).Close(); return true; }
+            catch (SocketException) { return false; }
+        });
+    }
+
+    public void Dispose()
+    {
+        server.Kill();
+        server.WaitForExit();
+    }
+}
