@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
@@ -48,6 +49,20 @@ public class WithoutServerTests : InstallFolderTests
             w.Click("btnAction");
             Assert.Contains("Unable to connect to the server", w.MessageBoxText());
             Assert.True(w.Ui(() => w.Field<TextBox>("txtShopId").Enabled));
+        }
+    }
+
+    [Fact]
+    public void TitleBarPressLeavesWindowOpenAndCancelClosesIt()
+    {
+        using (Wizard w = new Wizard())
+        {
+            Panel title = w.Field<Panel>("pnlTitleBar");
+            MethodInfo onMouseDown = typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance);
+            w.Ui(() => onMouseDown.Invoke(title, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 100, 10, 0) }));
+            Assert.False(w.Closed);
+            w.Click("btnCancel");
+            Wizard.Until(() => w.Closed);
         }
     }
 }
