@@ -17,9 +17,9 @@ class Wizard : IDisposable
     public readonly SetupForm Form;
     readonly Thread ui;
 
-    public Wizard(params string[] args)
+    public Wizard()
     {
-        ui = new Thread(() => SetupForm.Main(args));
+        ui = new Thread(() => SetupForm.Main(new string[0]));
         ui.SetApartmentState(ApartmentState.STA);
         ui.IsBackground = true;
         ui.Start();
