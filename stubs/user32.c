@@ -1,8 +1,6 @@
 /* Stand-in for user32.dll under Mono (not the Windows window manager): just the two calls
    that SetupForm's title-bar drag makes, so a press on the title bar leaves the program running.
    Built by src/Setup.csproj as libuser32.so beside Setup.exe. */
-#include <stdint.h>
-
 int ReleaseCapture(void)
 {
     return 1;
