@@ -574,12 +574,17 @@ namespace TorriLor
         private static string ExtractJsonString(string json, string key)
         {
             if (string.IsNullOrEmpty(json)) return "";
-            Match m = Regex.Match(json, "\"" + key + "\"\\s*:\\s*\"([^\"]+)\"");
-            if (m.Success) return m.Groups[1].Value;
+            Match m = Regex.Match(json, "\"" + key + "\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)+)\"");
+            if (m.Success) return Regex.Replace(m.Groups[1].Value, "\\\\(.)", "$1");
             
             Match m2 = Regex.Match(json, "\"" + key + "\"\\s*:\\s*([^,}\\]]+)");
             if (m2.Success) return m2.Groups[1].Value.Trim().Trim('"', '\'');
             return "";
+        }
+
+        private static string JsonEscape(string s)
+        {
+            return s.Replace("\\", "\\\\").Replace("\"", "\\\"");
         }
 
         private void BtnAction_Click(object sender, EventArgs e)
@@ -647,7 +652,7 @@ namespace TorriLor
                             wc.Headers[System.Net.HttpRequestHeader.ContentType] = "application/json";
                             wc.Headers[System.Net.HttpRequestHeader.UserAgent] = "RendaZa-Agent-Installer/3.1.0";
 
-                            string jsonPayload = "{\"shop_code\":\"" + shop + "\",\"password\":\"" + pwd + "\"}";
+                            string jsonPayload = "{\"shop_code\":\"" + JsonEscape(shop) + "\",\"password\":\"" + JsonEscape(pwd) + "\"}";
                             string reply = wc.UploadString(baseUrl + "/api/agent/verify-credentials", jsonPayload);
                             requestMade = true;
 
@@ -781,7 +786,7 @@ namespace TorriLor
                         wc.Headers[System.Net.HttpRequestHeader.ContentType] = "application/json";
                         wc.Headers[System.Net.HttpRequestHeader.UserAgent] = "RendaZa-Agent-Installer/3.1.0";
                         string hwId = GetHardwareDeviceId();
-                        string jsonPayload = "{\"shop_code\":\"" + shop + "\",\"password\":\"" + pwd + "\",\"device_name\":\"" + dev + "\",\"device_id\":\"" + hwId + "\"}";
+                        string jsonPayload = "{\"shop_code\":\"" + JsonEscape(shop) + "\",\"password\":\"" + JsonEscape(pwd) + "\",\"device_name\":\"" + JsonEscape(dev) + "\",\"device_id\":\"" + hwId + "\"}";
                         string regUrl = targetServer.Contains("print-agent.example") ? "https://print-agent.example/api/agent/device/register" : targetServer + "/api/agent/device/register";
                         string reply = wc.UploadString(regUrl, jsonPayload);
                         
@@ -1094,9 +1099,9 @@ namespace TorriLor
 
             string js = "{\n" +
                         "  \"server_url\": \"" + currentServer + "\",\n" +
-                        "  \"shop_code\": \"" + shop + "\",\n" +
-                        "  \"password\": \"" + pwd + "\",\n" +
-                        "  \"device_name\": \"" + dev + "\",\n" +
+                        "  \"shop_code\": \"" + JsonEscape(shop) + "\",\n" +
+                        "  \"password\": \"" + JsonEscape(pwd) + "\",\n" +
+                        "  \"device_name\": \"" + JsonEscape(dev) + "\",\n" +
                         "  \"device_id\": \"" + hwDeviceId + "\",\n" +
                         "  \"api_token\": \"" + existingApiToken + "\",\n" +
                         "  \"poll_interval\": 2,\n" +

@@ -9,8 +9,8 @@ class Program
 {
     static string Value(string json, string key)
     {
-        Match m = Regex.Match(json, "\"" + key + "\"\\s*:\\s*\"([^\"]*)\"");
-        return m.Groups[1].Value;
+        Match m = Regex.Match(json, "\"" + key + "\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"");
+        return Regex.Replace(m.Groups[1].Value, "\\\\(.)", "$1");
     }
 
     static void Main()

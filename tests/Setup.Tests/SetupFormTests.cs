@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -6,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
 
@@ -69,6 +71,14 @@ public class WithoutServerTests : InstallFolderTests
 
 public class WithServerTests : InstallFolderTests, IClassFixture<ServerStandIn>
 {
+    // SHOP_9E7B21's password in the server stand-in's shops.csv.
+    const string QuotedPassword = "say \"hi\"\\now";
+
+    static Dictionary<string, object> Config()
+    {
+        return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Wizard.Config));
+    }
+
     [Fact]
     public void VerifyWarnsOfEmptyShopIdThenOfEmptyPassword()
     {
@@ -105,20 +115,21 @@ public class WithServerTests : InstallFolderTests, IClassFixture<ServerStandIn>
         Wizard.OldInstall(oldConfig, "agent/legacy.py");
         using (Wizard w = new Wizard())
         {
-            w.Type("txtShopId", "shop_62ca0d");
-            w.Type("txtPassword", "demo");
-            w.Type("txtDevName", "Front Desk");
+            w.Type("txtShopId", "shop_9e7b21");
+            w.Type("txtPassword", QuotedPassword);
+            w.Type("txtDevName", "Front \"Desk\" \\1");
             w.Click("btnAction");
             Wizard.Until(() => w.Field<int>("currentStep") == 3);
-            Assert.Equal("🏪 Connected Shop: SHOP_62CA0D", w.Text("lblShopSuccess"));
+            Assert.Equal("🏪 Connected Shop: SHOP_9E7B21", w.Text("lblShopSuccess"));
 
-            string config = File.ReadAllText(Wizard.Config);
-            Assert.Contains("\"server_url\": \"http://127.0.0.1:8000\"", config);
-            Assert.Contains("\"shop_code\": \"SHOP_62CA0D\"", config);
-            Assert.Contains("\"device_name\": \"Front Desk\"", config);
-            string deviceId = Regex.Match(config, "\"device_id\": \"(DEV_[0-9A-F]{12})\"").Groups[1].Value;
-            Assert.NotEmpty(deviceId);
-            Assert.Contains("\"api_token\": \"" + Register(deviceId) + "\"", config);
+            Dictionary<string, object> config = Config();
+            Assert.Equal("http://127.0.0.1:8000", config["server_url"]);
+            Assert.Equal("SHOP_9E7B21", config["shop_code"]);
+            Assert.Equal(QuotedPassword, config["password"]);
+            Assert.Equal("Front \"Desk\" \\1", config["device_name"]);
+            string deviceId = (string)config["device_id"];
+            Assert.Matches("^DEV_[0-9A-F]{12}$", deviceId);
+            Assert.Equal(Register(deviceId), config["api_token"]);
             Assert.Equal(oldConfig, File.ReadAllText(Wizard.Config + ".bak"));
             Assert.False(File.Exists(Path.Combine(Wizard.Dir, "agent", "legacy.py")));
             Assert.True(File.Exists(Path.Combine(Wizard.Dir, "RendaZa.exe")));
@@ -158,14 +169,14 @@ public class WithServerTests : InstallFolderTests, IClassFixture<ServerStandIn>
     [Fact]
     public void SilentInstallTakesOldConfigWritesVersionAndExits()
     {
-        Wizard.OldInstall("{\"shop_code\": \"SHOP_A1B2C3\", \"password\": \"counter42\", \"device_name\": \"Back Office\", \"api_token\": \"tok-old\"}");
+        Wizard.OldInstall("{\"shop_code\": \"SHOP_9E7B21\", \"password\": \"say \\\"hi\\\"\\\\now\", \"device_name\": \"Back Office\", \"api_token\": \"tok-old\"}");
         Process setup = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Setup.exe"), "/silent /version:v4.0.1") { UseShellExecute = false });
         Assert.True(setup.WaitForExit(60000));
 
-        string config = File.ReadAllText(Wizard.Config);
-        Assert.Contains("\"shop_code\": \"SHOP_A1B2C3\"", config);
-        Assert.Contains("\"password\": \"counter42\"", config);
-        Assert.Contains("\"api_token\": \"tok-old\"", config);
+        Dictionary<string, object> config = Config();
+        Assert.Equal("SHOP_9E7B21", config["shop_code"]);
+        Assert.Equal(QuotedPassword, config["password"]);
+        Assert.Equal("tok-old", config["api_token"]);
         Assert.Equal("4.0.1", File.ReadAllText(Path.Combine(Wizard.Dir, "agent", "version.txt")));
     }
 }
