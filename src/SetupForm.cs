@@ -875,8 +875,12 @@ namespace TorriLor
                     lblStatus.Visible = true;
                     lblStatus.Text = "Error: " + ex.Message;
                     lblStatus.ForeColor = Color.Red;
+                    btnAction.Text = "Install & Launch";
                     btnAction.Enabled = true;
                     btnCancel.Enabled = true;
+                    txtShopId.Enabled = true;
+                    txtPassword.Enabled = true;
+                    txtDevName.Enabled = true;
                 });
             }
         }
