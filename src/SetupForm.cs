@@ -906,8 +906,8 @@ namespace TorriLor
             btnAction.BackColor = Color.FromArgb(16, 185, 129);
             btnAction.Enabled = true;
 
-            // Launch the installed application
-            LaunchInstalledApp();
+            // Launch the installed application (a silent install launches it itself)
+            if (!silentMode) LaunchInstalledApp();
         }
 
         private void UpdateProgress(int val, string msg)
