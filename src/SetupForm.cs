@@ -1168,7 +1168,7 @@ namespace TorriLor
                     if (uninstReg != null)
                     {
                         uninstReg.SetValue("DisplayName", "RendaZa Desktop Agent v3.2.11");
-                        uninstReg.SetValue("DisplayVersion", "3.1.0");
+                        uninstReg.SetValue("DisplayVersion", !string.IsNullOrEmpty(overrideVersion) ? overrideVersion.Trim().TrimStart('v', 'V') : "3.2.11");
                         uninstReg.SetValue("Publisher", "RendaZa Technologies");
                         uninstReg.SetValue("InstallLocation", targetDir);
                         uninstReg.SetValue("DisplayIcon", iconPath);
