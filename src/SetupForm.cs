@@ -806,7 +806,7 @@ namespace TorriLor
                 string preservedConfig = "";
                 if (File.Exists(oldConfigPath))
                 {
-                    try {{ preservedConfig = File.ReadAllText(oldConfigPath); }} catch {{}}
+                    try { preservedConfig = File.ReadAllText(oldConfigPath); } catch { }
                 }
 
                 // 2. Kill running processes and unlock files
@@ -846,7 +846,7 @@ namespace TorriLor
                 // 7. Save a backup of the previous config, if there was one
                 if (!string.IsNullOrEmpty(preservedConfig))
                 {
-                    try {{ File.WriteAllText(Path.Combine(targetDir, "agent", "config.json.bak"), preservedConfig); }} catch {{}}
+                    try { File.WriteAllText(Path.Combine(targetDir, "agent", "config.json.bak"), preservedConfig); } catch { }
                 }
 
                 // 8. Create Desktop Shortcut & Registry start-up autostart
