@@ -924,7 +924,6 @@ namespace TorriLor
 
         private void StopRunningProcesses()
         {
-            int selfPid = Process.GetCurrentProcess().Id;
             string[] targetNames = new string[] { "RendaZa", "SumatraPDF", "pythonw" };
 
             foreach (string name in targetNames)
